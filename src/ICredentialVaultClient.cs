@@ -9,7 +9,7 @@ namespace CredentialVault.Client;
 /// </summary>
 public interface ICredentialVaultClient
 {
-    Task<Credential> GetAsync(string application, string environment, string database, string login, CancellationToken ct = default);
+    Task<Credential?> GetAsync(string application, string environment, string database, string login, CancellationToken ct = default);
     Task<IReadOnlyList<CredentialInfo>> ListAsync(string application, string environment, string database, CancellationToken ct = default);
     Task SetAsync(string application, string environment, string database, string login, string password, CancellationToken ct = default);
     /// <summary>
