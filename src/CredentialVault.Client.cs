@@ -100,7 +100,7 @@ public sealed class CredentialVaultClient : ICredentialVaultClient
     {
         using var resp = await _http.PostAsJsonAsync("api/keys", new CreateApiKeyRequest(name, role, application, environment), ct).ConfigureAwait(false);
         await EnsureSuccessAsync(resp, ct).ConfigureAwait(false);
-        return await resp.Content.ReadFromJsonAsync<CreateApiKeyResponse>(ct).ConfigureAwait(false)!;
+        return (await resp.Content.ReadFromJsonAsync<CreateApiKeyResponse>(ct).ConfigureAwait(false))!;
     }
 
     public async Task<bool> RevokeApiKeyAsync(int id, CancellationToken ct = default)
